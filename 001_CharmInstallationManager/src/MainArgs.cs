@@ -41,6 +41,7 @@ Usage:
   cim cloud unregister [--force]  [ --debug ]
   cim download 
   cim dotnet
+  cim install salt
   cim --help
 
 Options:
@@ -117,6 +118,7 @@ Options:
         public string ValValue => _args["VALUE"]?.ToString();
         public string ValKey => _args["<key>"]?.ToString();
         public string ValDbName => _args["<dbname>"]?.ToString();
+        public string ValDbPath => _args["<dbpath>"]?.ToString();
         public string ValChannel => _args["<channel>"]?.ToString();
         public string ValRev => _args["<rev>"]?.ToString();
         public string ValApikey => _args["<apikey>"]?.ToString();

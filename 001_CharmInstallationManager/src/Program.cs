@@ -221,7 +221,7 @@ namespace CharmInstallationManager
             {
                 // Prep runs also honour --test, so the checkers only report instead of changing
                 // the system.
-                LogResults(new StateCheckerRunner().RunStateCheckers(sm.IsServer() ? CharmInstallationType.Server : CharmInstallationType.Client, StateCheckRunTime.Prep, args.OptTest).Result);
+                LogResults(new StateCheckerRunner().RunStateCheckers(sm.IsServer() ? CharmInstallationType.Server : CharmInstallationType.Client, StateCheckRunTime.BeforePrerequisiesInstalled, args.OptTest).Result);
                 return 0;
             }
 
@@ -237,11 +237,11 @@ namespace CharmInstallationManager
             {
                 var runner = new StateCheckerRunner();
                 var cit = sm.IsServer() ? CharmInstallationType.Server : CharmInstallationType.Client;
-                var srt = StateCheckRunTime.Prep;
+                var srt = StateCheckRunTime.BeforePrerequisiesInstalled;
                 // If several run-time words were set, the later assignment wins; docopt's usage
                 // lets only one through.
-                if (args.CmdPrereq) { srt = StateCheckRunTime.Prereq; }
-                if (args.CmdAll) { srt = StateCheckRunTime.All; }
+                if (args.CmdPrereq) { srt = StateCheckRunTime.PrerequisitesInstalled; }
+                if (args.CmdAll) { srt = StateCheckRunTime.AllUpToCharmInstalled; }
                 if (args.CmdRealtime) { srt = StateCheckRunTime.Realtime; }
 
                 LogResults(runner.RunStateCheckers(cit, srt, args.OptTest).Result);
@@ -263,11 +263,11 @@ namespace CharmInstallationManager
                     return 0;
                 }
 
-                // Both dbi install forms go through CmdRestore with the dbname; for the from form
-                // ValDbName comes back null.
+                // Both dbi install forms go through CmdRestore; the from form names the image by
+                // its path, the other by its name in the prereq folder.
                 if (args.CmdDbInstall)
                 {
-                    dbhelper.CmdRestore(args.ValDbName).Wait();
+                    dbhelper.CmdRestore(args.ValDbName, args.ValDbPath).Wait();
                     return 0;
                 }
             }

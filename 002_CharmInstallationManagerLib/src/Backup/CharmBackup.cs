@@ -164,7 +164,7 @@ namespace CharmInstallationManagerLib.Backup
 
         public static int RunPrune()
         {
-            return 0;
+            return RunDuplicacy("prune");
         }
 
         /// <summary>

@@ -26,11 +26,11 @@ namespace CharmInstallationManagerLib.Database
             }
         }
 
-        public async Task CmdRestore(string imageName)
+        public async Task CmdRestore(string imageName, string imagePath = null)
         {
 
             var charmInstallFolder = @"C:\charm\";
-            var folder = Path.Combine(Path.GetDirectoryName(charmInstallFolder), "prereq", imageName + ".charmsqlbak");
+            var folder = imagePath ?? Path.Combine(Path.GetDirectoryName(charmInstallFolder), "prereq", imageName + ".charmsqlbak");
 
             if (File.Exists(folder))
             {

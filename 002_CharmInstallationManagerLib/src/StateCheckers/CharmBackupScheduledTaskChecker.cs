@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using CharmInstallationManagerLib.Helpers;
-using CharmInstallationManagerLib.SystemConfiguration.CharmUser;
 using CharmInstallationManagerLib.SystemConfiguration.StateCheckers;
 using NLog;
 

@@ -39,7 +39,7 @@ namespace CharmInstallationManagerLib.StateCheckers.Shared
 			StateCheckResults results = new StateCheckResults();
 			// Task Scheduler calls block, so they run on a pool thread. Changed is set inside the
 			// lambda before results is returned.
-			await Task.Run(() =>
+			await System.Threading.Tasks.Task.Run(() =>
 			{
 				if (TaskPresentAndOk() == false)
 				{

@@ -35,7 +35,7 @@ namespace CharmInstallationManagerLib.StateCheckers.Shared
 		public override async Task<StateCheckResults> CheckState(bool testOnly, IDictionary<IStateChecker, StateCheckResults> dependentResults = null)
 		{
 			StateCheckResults results = new StateCheckResults();
-			await Task.Run(() =>
+			await System.Threading.Tasks.Task.Run(() =>
 			{
 				if (TaskPresentAndOk() == false)
 				{
