@@ -60,7 +60,7 @@ namespace Duplicacy
             }
         }
 
-        static string Password => Environment.GetEnvironmentVariable("DUPLICACY_PASSWORD") ?? "";
+        static string PasswordHash => Hash(Encoding.UTF8.GetBytes(Environment.GetEnvironmentVariable("DUPLICACY_PASSWORD") ?? ""));
 
         static string Hash(byte[] data)
         {
@@ -79,10 +79,9 @@ namespace Duplicacy
             }
             var storage = arguments[1];
             var configPath = Path.Combine(storage, "config");
-            var passwordHash = Hash(Encoding.UTF8.GetBytes(Password));
             if (File.Exists(configPath))
             {
-                if (File.ReadAllText(configPath) != passwordHash)
+                if (File.ReadAllText(configPath) != PasswordHash)
                 {
                     throw new InvalidOperationException("The storage " + storage + " is set up with another password");
                 }
@@ -90,7 +89,7 @@ namespace Duplicacy
             else
             {
                 Directory.CreateDirectory(Path.Combine(storage, "chunks"));
-                File.WriteAllText(configPath, passwordHash);
+                File.WriteAllText(configPath, PasswordHash);
             }
             Directory.CreateDirectory(".duplicacy");
             File.WriteAllLines(PreferencesPath, new[] { arguments[0], storage });
@@ -113,7 +112,7 @@ namespace Duplicacy
             {
                 throw new InvalidOperationException("The storage " + preferences[1] + " has not been initialized");
             }
-            if (File.ReadAllText(configPath) != Hash(Encoding.UTF8.GetBytes(Password)))
+            if (File.ReadAllText(configPath) != PasswordHash)
             {
                 throw new InvalidOperationException("The storage password is wrong");
             }

@@ -47,7 +47,7 @@ namespace SqlServerStandIn
         public List<object[]> Rows = new List<object[]>();
         public long Count;
 
-        public bool IsInt(int column) => Columns[column] == "id" || (Columns[column] == "" && Rows.Count == 1 && Rows[0][column] is int);
+        public bool IsInt(int column) => Columns[column] == "id" || Rows.Any(r => r[column] is int);
     }
 
     public class Database
