@@ -27,16 +27,18 @@ namespace CharmInstallationManager.Tests
         {
             using (var scratch = new Scratch())
             {
-                scratch.Cim("apikey --set K1");
-                Assert.Contains("Apikey is K1", scratch.Cim("apikey").Output);
+                Assert.DoesNotContain("K1", scratch.Cim("apikey --set K1").Output);
+                Assert.Contains("Apikey is **", scratch.Cim("apikey").Output);
                 Assert.Equal("K1", (string)scratch.Config["ApiKey"]);
+                scratch.Cim("apikey --set STORE-KEY-0001-ABCD");
+                Assert.Contains("Apikey is ***************ABCD", scratch.Cim("apikey").Output);
 
                 Assert.Contains("Updated to server", scratch.Cim("installtype --set server").Output);
                 Assert.NotEqual(0, scratch.Cim("installtype --set Server").Code);
                 Assert.Contains("Server is server", scratch.Cim("installtype --set client").Output);
                 Assert.Contains("Server is client", scratch.Cim("installtype").Output);
 
-                scratch.Cim("secret --set S1");
+                Assert.Contains("Updated to **", scratch.Cim("secret --set S1").Output);
                 Assert.Equal("S1", (string)scratch.Config["CharmCloud"]["Secret"]);
                 Assert.NotNull((string)scratch.Config["ComputerGuid"]);
             }
@@ -53,13 +55,15 @@ namespace CharmInstallationManager.Tests
                 Scratch.SetRegistry(@"SOFTWARE\Synevo\Charm", "installtype", "server");
                 Scratch.SetRegistry(@"SOFTWARE\Synevo\Charm", "serveripaddress", "127.0.0.2");
                 var guid = scratch.Config["ComputerGuid"];
-                Assert.Contains("Apikey is REGKEY", scratch.Cim("apikey").Output);
+                scratch.Cim("apikey");
+                Assert.Equal("REGKEY", (string)scratch.Config["ApiKey"]);
                 Assert.Equal(1, (int)scratch.Config["InstallType"]);
                 Assert.Equal("127.0.0.2", (string)scratch.Config["ServerIpAddress"]);
                 Assert.Equal(guid, scratch.Config["ComputerGuid"]);
 
                 Scratch.SetRegistry(@"SOFTWARE\Synevo\Charm", "apikey", "LATER");
-                Assert.Contains("Apikey is REGKEY", scratch.Cim("apikey").Output);
+                scratch.Cim("apikey");
+                Assert.Equal("REGKEY", (string)scratch.Config["ApiKey"]);
             }
         }
 

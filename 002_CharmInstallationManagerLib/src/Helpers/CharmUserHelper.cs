@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.DirectoryServices.AccountManagement;
 
 namespace CharmInstallationManagerLib.Helpers
@@ -8,7 +9,10 @@ namespace CharmInstallationManagerLib.Helpers
     public static class CharmUserHelper
     {
         public const string CharmUserName = "CharmServices";
-        public const string CharmUserPassword = "<task-user-password>";
+        /// <summary>
+        /// Kept in the program's settings (cim.exe.config), not in the code.
+        /// </summary>
+        public static string CharmUserPassword => ConfigurationManager.AppSettings["CharmUserPassword"];
 
         public static UserPrincipal GetCharmUser()
         {

@@ -59,7 +59,7 @@ namespace CharmInstallationManagerLib.Helpers
 
                 string path = @TaskCommand;
                 td.Actions.Add(new ExecAction(path, TaskArgs, null));
-                taskService.RootFolder.RegisterTaskDefinition(TaskName, td, TaskCreation.CreateOrUpdate, "CharmServices", "<task-user-password>", TaskLogonType.Password);            
+                taskService.RootFolder.RegisterTaskDefinition(TaskName, td, TaskCreation.CreateOrUpdate, "CharmServices", CharmUserHelper.CharmUserPassword, TaskLogonType.Password);            
             }
         }
 

@@ -132,12 +132,11 @@ namespace CharmInstallationManagerLib.SystemConfiguration
 
         public void CmdApiKey(bool update, string newValue)
         {
-            // Writes the key to the log at Info level.
-            _logger.Info("Apikey is " + ApiKey);
+            _logger.Info("Apikey is " + Masked(ApiKey));
             if (update)
             {
                 ApiKey = newValue;
-                _logger.Info("Updated to " + ApiKey);
+                _logger.Info("Updated to " + Masked(ApiKey));
             }
 
         }
@@ -154,13 +153,22 @@ namespace CharmInstallationManagerLib.SystemConfiguration
 
         public void CmdSecret(bool update, string newValue)
         {
-            // Writes the secret to the log at Info level, both before and after an update.
-            _logger.Info("Secret is " + Secret);
+            _logger.Info("Secret is " + Masked(Secret));
             if (update)
             {
                 Secret = newValue;
-                _logger.Info("Updated to " + Secret);
+                _logger.Info("Updated to " + Masked(Secret));
             }
+        }
+
+        /// <summary>
+        /// A key or secret as the log shows it: no more than its last four characters, and none
+        /// of one shorter than sixteen.
+        /// </summary>
+        static string Masked(string value)
+        {
+            var shown = value?.Length >= 16 ? 4 : 0;
+            return new string('*', (value?.Length ?? 0) - shown) + value?.Substring(value.Length - shown);
         }
         #endregion
 
