@@ -61,6 +61,7 @@ namespace CharmInstallationManager
                         rule.EnableLoggingForLevels(LogLevel.Trace, LogLevel.Error);
                     }
                 }
+                NLog.LogManager.ReconfigExistingLoggers();
             }
 
             // When a key or secret is being set, the raw argv would carry it, so only a

@@ -45,7 +45,7 @@ namespace CharmInstallationManager.Tests
         }
 
         [Fact]
-        public void Database_checkers_reach_the_database_match_the_api_key_and_link_the_backup_folder()
+        public void Database_checkers_reach_the_database_match_the_api_key_and_link_the_backup_and_logs_folders()
         {
             using (var scratch = new Scratch())
             {
@@ -61,8 +61,13 @@ namespace CharmInstallationManager.Tests
                 scratch.Cim(@"charmsetting system.backup.folder --set 'c:\local\dbbak'");
                 Assert.Contains("Unable to find backup folder named c:\\local\\dbbak", scratch.Cim("scheck 61").Output);
                 Directory.CreateDirectory(scratch.Path(@"c:\local\dbbak"));
+                Assert.Contains("Results: Ran=1 Chg=1 Err=0", scratch.Cim("scheck 61").Output);
                 Assert.Contains("Results: Ran=1 Chg=0 Err=0", scratch.Cim("scheck 61").Output);
                 Assert.Equal(@"c:\local\dbbak", NCode.ReparsePoints.ReparsePointFactory.Provider.GetLink(scratch.Path(@"C:\charm\backup\dbbak")).Target);
+
+                Directory.CreateDirectory(scratch.Path(@"C:\charm\logs"));
+                Assert.Contains("Results: Ran=1 Chg=1 Err=0", scratch.Cim("scheck 62").Output);
+                Assert.Contains("Results: Ran=1 Chg=0 Err=0", scratch.Cim("scheck 62").Output);
             }
         }
     }

@@ -8,7 +8,7 @@ namespace CharmInstallationManager.Tests
 {
     public class StateCheckTests : IDisposable
     {
-        // Under Mono the all-users application data folder is /usr/share; checker 9 makes Charm in it.
+        // Under Mono the all-users application data folder is /usr/share; checker 15 makes Charm in it.
         const string ProgramDataCharm = "/usr/share/Charm";
 
         public StateCheckTests()
@@ -34,7 +34,7 @@ namespace CharmInstallationManager.Tests
             using (var scratch = new Scratch())
             {
                 scratch.SetUp("client");
-                AssertResults(scratch, "check prep --test", 7, 5, 1);
+                AssertResults(scratch, "check prep --test", 7, 6, 1);
                 Assert.False(File.Exists(scratch.Path("tasks.json")));
                 AssertResults(scratch, "check prep", 7, 3, 4);
                 Assert.True(Directory.Exists(scratch.Path(@"c:\charm")));
@@ -43,6 +43,7 @@ namespace CharmInstallationManager.Tests
 
                 var debug = scratch.Cim("check all --test --debug");
                 Assert.Contains("Results: Ran=10 Chg=1 Err=7", debug.Output);
+                Assert.Contains("DEBUG   args: check all --test --debug", debug.Output);
                 Assert.Contains("TRACE Adding Checker: Client Server:000001 :System - RDP Enabled", debug.Output);
                 Assert.DoesNotContain("TRACE", scratch.Cim("check all --test").Output);
             }
@@ -55,12 +56,12 @@ namespace CharmInstallationManager.Tests
             {
                 scratch.SetUp("server");
                 scratch.StartSqlServer();
-                AssertResults(scratch, "check prep --test", 10, 8, 1);
+                AssertResults(scratch, "check prep --test", 10, 9, 1);
                 AssertResults(scratch, "check prep", 10, 5, 5);
                 Assert.Contains("Charm Server Integration Services", File.ReadAllText(scratch.Path("firewall.json")));
                 AssertResults(scratch, "check prep --test", 10, 1, 5);
-                AssertResults(scratch, "check prereq --test", 16, 2, 10);
-                AssertResults(scratch, "check prereq", 16, 2, 10);
+                AssertResults(scratch, "check prereq --test", 16, 3, 10);
+                AssertResults(scratch, "check prereq", 16, 3, 10);
                 Assert.EndsWith(@"\charm", (string)scratch.Config["Connection"]["DatabaseLocation"]);
                 AssertResults(scratch, "check all", 28, 1, 20);
             }
@@ -76,6 +77,11 @@ namespace CharmInstallationManager.Tests
                 Assert.Contains("Result: Changed/NeedsChange = True", rdp.Output);
                 Assert.Contains("Results: Ran=1 Chg=1 Err=0", rdp.Output);
                 Assert.Contains("Results: Ran=0 Chg=0 Err=0", scratch.Cim("scheck 999").Output);
+
+                Directory.CreateDirectory(ProgramDataCharm + "/default");
+                Assert.Contains("Results: Ran=1 Chg=1 Err=0", scratch.Cim("scheck 16").Output);
+                Assert.Contains("Results: Ran=1 Chg=0 Err=0", scratch.Cim("scheck 16").Output);
+                Assert.Equal(ProgramDataCharm + "/default", NCode.ReparsePoints.ReparsePointFactory.Provider.GetLink(ProgramDataCharm + "/_active").Target);
             }
         }
 

@@ -41,13 +41,16 @@ namespace CharmInstallationManagerLib.Database
 
             if (dependentResults != null)
             {
-                // The service is stopped here even in a dry run, and the code below then reports
-                // it as stopped, so a changed dependency always leads to a restart.
+                // The service is stopped here, and the code below then reports it as stopped, so a
+                // changed dependency always leads to a restart; a dry run only reports that.
                 if (dependentResults.Any(dr => dr.Value.Changed))
                 {
                     _logger.Info("Dependency Changed, Stopping SQL Server to force a restart.");
                     if (service.Status == ServiceControllerStatus.Running)
                     {
+                        results.Changed = true;
+                        if (testOnly)
+                            return results;
                         service.Stop();
                         // If the one-minute wait runs out, WaitForStatus throws a timeout
                         // exception that escapes CheckState.
@@ -87,7 +90,7 @@ namespace CharmInstallationManagerLib.Database
         }
 
         /// <summary>
-        /// Does nothing when the service is absent. Stop throws if the service is already stopped.
+        /// Does nothing when the service is absent. A stopped service is only started.
         /// </summary>
         public static void RestartService()
         {
@@ -96,9 +99,12 @@ namespace CharmInstallationManagerLib.Database
             if (service == null)
                 return;
 
-            _logger.Debug("Stopping MSSQL$CHARM");
-            service.Stop();            
-            service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+            if (service.Status != ServiceControllerStatus.Stopped)
+            {
+                _logger.Debug("Stopping MSSQL$CHARM");
+                service.Stop();            
+                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+            }
             _logger.Debug("Starting MSSQL$CHARM");
             service.Start();
             service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));

@@ -62,7 +62,7 @@ namespace CharmInstallationManagerLib.StateCheckers.CharmBackup
 			if (Directory.Exists(newLocation))
 			{
 				// When the configured folder is the junction path itself, nothing needs linking.
-				if (System.IO.Path.GetFullPath(newLocation) == System.IO.Path.GetFullPath(CharmBackupFolderDbJunctionName))
+				if (string.Equals(System.IO.Path.GetFullPath(newLocation).TrimEnd('\\'), System.IO.Path.GetFullPath(CharmBackupFolderDbJunctionName), StringComparison.OrdinalIgnoreCase))
 				{
 					results.Errored = false;
 					results.Changed = false;
@@ -121,8 +121,9 @@ namespace CharmInstallationManagerLib.StateCheckers.CharmBackup
 					Directory.Delete(CharmBackupFolderDbJunctionName);
 				}
 
-				// This test-only exit applies when no folder existed at the junction path. Changed
-				// stays false even though a link would be created.
+				// This test-only exit applies when no folder existed at the junction path; a link
+				// would be created.
+				results.Changed = true;
 				if (testOnly)
 				{
 					return results;

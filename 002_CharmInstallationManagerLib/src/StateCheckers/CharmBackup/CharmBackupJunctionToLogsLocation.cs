@@ -70,9 +70,15 @@ namespace CharmInstallationManagerLib.StateCheckers.CharmBackup
                     myResult.Errored = false;
                     return myResult;
                 }
+                myResult.Changed = true;
+                if (testOnly)
+                {
+                    return myResult;
+                }
                 Directory.Delete(CharmBackupLogsJunctionName);
             }
 
+            myResult.Changed = true;
             if (testOnly)
             {
                 return myResult;

@@ -24,7 +24,7 @@ namespace CharmInstallationManagerLib.SystemConfiguration.StateCheckers
         {
             get
             {
-                return 9;
+                return 16;
             }
         }
 
@@ -94,10 +94,10 @@ namespace CharmInstallationManagerLib.SystemConfiguration.StateCheckers
             }
 
             // When only testing, a missing or non-junction _active is left untouched and the
-            // result reports neither change nor error.
+            // result reports the change it needs.
+            state.Changed = true;
             if (testOnly) return state;
-            // Fails if _active exists as an ordinary folder, and Changed is not set after creating
-            // the link.
+            // Fails if _active exists as an ordinary folder.
             reparsePoint.CreateLink(linkedPath, defaultPath, LinkType.Junction);
 
             return state;

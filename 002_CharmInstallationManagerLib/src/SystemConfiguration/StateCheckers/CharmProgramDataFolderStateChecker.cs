@@ -26,7 +26,7 @@ namespace CharmInstallationManagerLib.SystemConfiguration.StateCheckers
         {
             get
             {
-                return 9;
+                return 15;
             }
         }
 
