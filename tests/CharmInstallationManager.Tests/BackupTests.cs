@@ -44,6 +44,11 @@ namespace CharmInstallationManager.Tests
                 Assert.True(File.Exists(Path.Combine((string)issued["BackupMainUrl"], "snapshots/charmbackup/1")));
                 Assert.True(File.Exists(scratch.Path(@"C:\charm\backup\.backupstat")));
 
+                var chunks = Path.Combine((string)issued["BackupMainUrl"], "chunks");
+                Directory.Delete(chunks, true);
+                File.WriteAllText(chunks, "");
+                Assert.Equal(100, scratch.Cim("backup run").Code);
+
                 File.WriteAllText(Path.Combine((string)issued["BackupMainUrl"], "config"), "another password");
                 var failing = scratch.Cim("backup run");
                 Assert.Equal(255, failing.Code);

@@ -22,7 +22,7 @@ namespace CharmInstallationManagerLib.Backup
         {
             string outputText = "";
 
-            var proc = new Process();
+            using var proc = new Process();
             var info = new ProcessStartInfo();
 
             info.EnvironmentVariables["DUPLICACY_PASSWORD"] = CharmConfigurationService.Shared.Config.CharmBackup.MainPassword;
@@ -190,7 +190,7 @@ namespace CharmInstallationManagerLib.Backup
             _logger.Info($"Last Successfull Backup {lastbackup}");
 
             // A repository that cannot be initialised stops the backup with -1. Every other
-            // outcome below returns 0.
+            // outcome below returns duplicacy's backup exit code.
             if (!CheckDuplicacy())
             {
                 _logger.Warn("Duplicacy check failed, attempting to initialize");
@@ -278,7 +278,7 @@ namespace CharmInstallationManagerLib.Backup
                 File.WriteAllText(@"C:\charm\backup\.prunerun", System.DateTime.Now.ToString());
             }
 
-            return 0;
+            return result;
         }
     }
 }

@@ -41,7 +41,7 @@ namespace CharmInstallationManagerLib.Database
                     var escapedFolder = folder.Replace("'", "''");
 
                     _logger.Info("Getting FileList");
-                    var rdr = await CharmDatabaseHelper.ExecuteReaderMaster($"RESTORE FILELISTONLY FROM DISK = '{escapedFolder}'");
+                    using var rdr = await CharmDatabaseHelper.ExecuteReaderMaster($"RESTORE FILELISTONLY FROM DISK = '{escapedFolder}'");
 
                     var moves = new List<string>();
 

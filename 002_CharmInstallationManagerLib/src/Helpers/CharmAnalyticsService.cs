@@ -45,6 +45,7 @@ namespace CharmInstallationManagerLib.Helpers
         public async Task FlushCache()
         {
             await Post("api/event/multi", Events.ToArray());
+            Events.Clear();
         }
 
         

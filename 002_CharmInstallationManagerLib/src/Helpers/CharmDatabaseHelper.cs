@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
 using NLog;
@@ -42,7 +43,7 @@ namespace CharmInstallationManagerLib.Helpers
 
         public static async Task<object> ExecuteScalarMaster(string sql)
         {
-            var conn = await GetMasterConnection();
+            using var conn = await GetMasterConnection();
 
             var cmd = new SqlCommand(sql, conn);
             cmd.CommandTimeout = 300;
@@ -58,14 +59,14 @@ namespace CharmInstallationManagerLib.Helpers
 
             var cmd = new SqlCommand(sql,conn);
 
-            var dr = await cmd.ExecuteReaderAsync();
+            var dr = await cmd.ExecuteReaderAsync(CommandBehavior.CloseConnection);
 
             return dr;
         }
 
         public static async Task<object> ExecuteScalarCharm(string sql)
         {
-            var conn = await GetConnection();
+            using var conn = await GetConnection();
 
             var cmd = new SqlCommand(sql, conn);
 
@@ -80,14 +81,14 @@ namespace CharmInstallationManagerLib.Helpers
 
             var cmd = new SqlCommand(sql, conn);
 
-            var dr = await cmd.ExecuteReaderAsync();
+            var dr = await cmd.ExecuteReaderAsync(CommandBehavior.CloseConnection);
 
             return dr;
         }
 
         private static async Task<object> ExecuteScalarCharmParameterized(string sql, params SqlParameter[] parameters)
         {
-            var conn = await GetConnection();
+            using var conn = await GetConnection();
 
             var cmd = new SqlCommand(sql, conn);
             cmd.Parameters.AddRange(parameters);
@@ -104,7 +105,7 @@ namespace CharmInstallationManagerLib.Helpers
             var cmd = new SqlCommand(sql, conn);
             cmd.Parameters.AddRange(parameters);
 
-            var dr = await cmd.ExecuteReaderAsync();
+            var dr = await cmd.ExecuteReaderAsync(CommandBehavior.CloseConnection);
 
             return dr;
         }
