@@ -127,7 +127,7 @@ public static class SqlServerUpgradeHelper
         // service must be stopped
         CharmController.StopAndKillService().Wait();
 
-        var process = new Process();
+        using var process = new Process();
         var startInfo = new ProcessStartInfo
         {
             UseShellExecute = false,
@@ -314,7 +314,7 @@ public static class SqlServerUpgradeHelper
 
         // Same run pattern as Install2022, except installer stdout is logged at Info instead of
         // Debug.
-        var process = new Process();
+        using var process = new Process();
         var startInfo = new ProcessStartInfo
         {
             UseShellExecute = false,
@@ -420,7 +420,7 @@ public static class SqlServerUpgradeHelper
         var safeDestFileName = destFileName?.Replace("\"", "").TrimEnd('\\');
         var safeUrl = url?.Replace("\"", "%22").TrimEnd('\\');
 
-        var process = new Process();
+        using var process = new Process();
         var startInfo = new ProcessStartInfo
         {
             UseShellExecute = false,

@@ -36,7 +36,7 @@ namespace CharmInstallationManagerLib.Helpers
                 {
                     _logger.Info("Updating...");
 
-                    string tempFileName = Path.GetTempFileName() + ".exe";
+                    string tempFileName = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".exe");
                     _logger.Info("Downloading " + cimInfo.Url + " to " + tempFileName);
 
                     wc.DownloadFile(cimInfo.Url, tempFileName);

@@ -28,7 +28,7 @@ namespace CharmInstallationManagerLib.Installation
                 _logger.Info("Downloading to {0}", tempFile);
 
 
-                var client = new WebClient();
+                using var client = new WebClient();
                 try
                 {
                     if (File.Exists(tempFile))
@@ -54,7 +54,7 @@ namespace CharmInstallationManagerLib.Installation
                 catch (Exception downloadEx)
                 {
                     _logger.Error(downloadEx, "Download Failed With Error {0}", downloadEx.Message);
-                    return;
+                    throw;
                 }
 
                 _logger.Info("Done");
@@ -84,7 +84,7 @@ namespace CharmInstallationManagerLib.Installation
             }
 
             _logger.Info("Starting Installer");
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {

@@ -39,7 +39,9 @@ namespace CharmInstallationManagerLib.StateCheckers
             {
                 // Matches by prefix, so any service whose name starts with "CharmServer" counts,
                 // and the first one found is used.
-                service = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName.StartsWith(ServiceName));
+                var services = ServiceController.GetServices();
+                service = services.FirstOrDefault(s => s.ServiceName.StartsWith(ServiceName));
+                foreach (var s in services) s.Dispose();
             });
 
             if (service == null)

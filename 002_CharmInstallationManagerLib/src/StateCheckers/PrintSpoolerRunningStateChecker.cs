@@ -87,8 +87,8 @@ namespace CharmInstallationManagerLib.StateCheckers
 		}
 
 		/// <summary>
-		/// Stops and then starts the spooler, waiting up to 30 seconds for each state. Does nothing
-		/// when no matching service exists.
+		/// Stops (unless already stopped) and then starts the spooler, waiting up to 30 seconds for
+		/// each state. Does nothing when no matching service exists.
 		/// </summary>
 		public static async Task RestartService()
 		{
@@ -98,9 +98,12 @@ namespace CharmInstallationManagerLib.StateCheckers
 			{
 				return;
 			}
-			_logger.Debug("Stopping Spooler");
-			service.Stop();
-			await service.WaitForStatusAsync(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30.0));
+			if (service.Status != ServiceControllerStatus.Stopped)
+			{
+				_logger.Debug("Stopping Spooler");
+				service.Stop();
+				await service.WaitForStatusAsync(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30.0));
+			}
 			_logger.Debug("Starting Spooler");
 			service.Start();
 			await service.WaitForStatusAsync(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30.0));

@@ -53,6 +53,12 @@ namespace CharmInstallationManagerLib.Helpers.InstallFolderSyncer
             var whichRelease = licenseDto.CharmReleaseChannelName.ToLower();
             _logger.Info("Cloud Reports Release Channel = {0}",whichRelease);
             
+            if (version.Error)
+            {
+                _logger.Error("No version to download: {0}", version.Message);
+                return;
+            }
+
             // Step 1 - Download the installer
             var uri = new Uri(version.Url);
             var filename = Path.GetFileName(uri.LocalPath);

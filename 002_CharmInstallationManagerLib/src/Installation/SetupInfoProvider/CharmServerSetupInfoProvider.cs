@@ -48,7 +48,7 @@ namespace CharmInstallationManagerLib.Installation.SetupInfoProvider
                                 await response.Content.ReadAsStringAsync());
 
                         results.Version = version.Current;
-                        results.SetupExeLocation = string.Format("{0}/shared/charm/{1}", client.BaseAddress,
+                        results.SetupExeLocation = string.Format("{0}shared/charm/{1}", client.BaseAddress,
                             version.Url);
                         results.IsLocal = false;
 
