@@ -40,7 +40,7 @@ namespace CharmInstallationManager
         /// Runs the async entry on the thread pool and blocks for its exit code, because this entry
         /// point returns a plain int.
         /// </summary>
-        static int Main(string[] argv) => Task.Run(async () => { return await AsyncMain(argv); }).GetAwaiter().GetResult();
+        static int Main(string[] argv) => Task.Run(() => AsyncMain(argv)).GetAwaiter().GetResult();
 
         static async Task<int> AsyncMain(string[] argv)
         {
@@ -131,7 +131,7 @@ namespace CharmInstallationManager
             if (args.CmdCloud)
             {
                 var cloudclient = new CharmSysCloudClient(new CharmConfigProvider());
-                var caw = CharmConfigurationService.Shared;
+                var configService = CharmConfigurationService.Shared;
 
                 if (args.CmdRegister)
                 {
@@ -141,16 +141,16 @@ namespace CharmInstallationManager
                     // the salt id after its last dot, e.g. a.b.pc7 gives pc7, and a salt id with
                     // no dot is used whole.
                     var saltinfo = new SaltInstalltionProvider().GetInfo().Result;
-                    var ComputerId = ""; 
-                    if (!string.IsNullOrWhiteSpace(caw.Config.ComputerId))
+                    var computerId = ""; 
+                    if (!string.IsNullOrWhiteSpace(configService.Config.ComputerId))
                     {
-                        ComputerId = caw.Config.ComputerId;
+                        computerId = configService.Config.ComputerId;
                     }
                     else if (!string.IsNullOrWhiteSpace(saltinfo?.SaltId))
                     {
                         try
                         {
-                            ComputerId = saltinfo.SaltId.Substring(saltinfo.SaltId.LastIndexOf('.') + 1);
+                            computerId = saltinfo.SaltId.Substring(saltinfo.SaltId.LastIndexOf('.') + 1);
                         }
                         catch (Exception e)
                         {
@@ -161,7 +161,7 @@ namespace CharmInstallationManager
                     {
                         // A failed registration is only logged, and the cloud branch continues
                         // with the other subcommands.
-                        var result = new RegistrationHelper().Register(ComputerId).Result;
+                        var result = new RegistrationHelper().Register(computerId).Result;
                         _logger.Info($" Registration Result = {result}");
                     }
                     catch (Exception e)
@@ -210,8 +210,8 @@ namespace CharmInstallationManager
                         }
                     }
 
-                    caw.Config.CharmCloud.Secret = "";
-                    caw.Save();
+                    configService.Config.CharmCloud.Secret = "";
+                    configService.Save();
                 }
             }
 
@@ -379,41 +379,40 @@ namespace CharmInstallationManager
             CharmServerRdpEnabledStateChecker.CheckIt(false);
 
             var retcode = 0;
-            var civ = new CurrentInstallationInfoProvider();
-            var v = civ.GetCurrentInstallationInfo().Result;
-            if (v != null)
+            var info = new CurrentInstallationInfoProvider().GetCurrentInstallationInfo().Result;
+            if (info != null)
             {
-                currentVersion = v.InstalledVersion;
-                currentType = v.InstalledType;
-                reqType = v.RequiredInstallationType;
-                readyVersion = v.AvailableVersion;
+                currentVersion = info.InstalledVersion;
+                currentType = info.InstalledType;
+                reqType = info.RequiredInstallationType;
+                readyVersion = info.AvailableVersion;
 
                 _logger.Info("Available Version Info");
                 _logger.Info("----------------------------------------------");
-                _logger.Info($"Version                : {v.AvailableVersion}");
-                _logger.Info($"Location               : {v.AvailableSetupExeLocation}");
-                _logger.Info($"Is Local               : {v.AvailableIsLocal}");
-                _logger.Info($"Good To Install        : {v.AvailableIsGoodToGo}");
-                _logger.Info($"Message                : {v.AvailableMessage}");
+                _logger.Info($"Version                : {info.AvailableVersion}");
+                _logger.Info($"Location               : {info.AvailableSetupExeLocation}");
+                _logger.Info($"Is Local               : {info.AvailableIsLocal}");
+                _logger.Info($"Good To Install        : {info.AvailableIsGoodToGo}");
+                _logger.Info($"Message                : {info.AvailableMessage}");
 
                 _logger.Info("Current Version Info");
                 _logger.Info("----------------------------------------------");
-                _logger.Info($"Installed              : {v.Installed}");
-                _logger.Info($"Installed Version      : {v.InstalledVersion}");
-                _logger.Info($"Installed Setup Type   : {v.InstalledType}");
-                _logger.Info($"Installed Location     : {v.InstalledLocation}");
+                _logger.Info($"Installed              : {info.Installed}");
+                _logger.Info($"Installed Version      : {info.InstalledVersion}");
+                _logger.Info($"Installed Setup Type   : {info.InstalledType}");
+                _logger.Info($"Installed Location     : {info.InstalledLocation}");
 
                 _logger.Info("");
                 _logger.Info("Other Info");
                 _logger.Info("----------------------------------------------");
-                _logger.Info($"Required Install Type  : {v.RequiredInstallationType}");
-                _logger.Info($"Salt Id                : {v.SaltId}");
+                _logger.Info($"Required Install Type  : {info.RequiredInstallationType}");
+                _logger.Info($"Salt Id                : {info.SaltId}");
 
                 _logger.Info("");
-                _logger.Info($"Upgrade Needed         : {v.ShouldUpgrade}");
+                _logger.Info($"Upgrade Needed         : {info.ShouldUpgrade}");
                 _logger.Info("");
 
-                if (v.ShouldUpgrade)
+                if (info.ShouldUpgrade)
                 {
                     retcode = 1;
                 }
@@ -422,11 +421,11 @@ namespace CharmInstallationManager
                 {
                     // Both conditions are required; an upgrade that is due but not good to go
                     // leaves retcode at 1.
-                    if (v.ShouldUpgrade && v.AvailableIsGoodToGo)
+                    if (info.ShouldUpgrade && info.AvailableIsGoodToGo)
                     {
                         // The install kind comes from the required type, so only the exact
                         // lowercase string server selects a server install.
-                        new CharmInstaller().InstallFrom(v.AvailableSetupExeLocation, v.RequiredInstallationType == "server", v.AvailableIsLocal).Wait();
+                        new CharmInstaller().InstallFrom(info.AvailableSetupExeLocation, info.RequiredInstallationType == "server", info.AvailableIsLocal).Wait();
                         upgradeRan = true;
                     }
 
