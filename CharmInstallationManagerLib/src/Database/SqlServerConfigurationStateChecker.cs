@@ -172,31 +172,31 @@ namespace CharmInstallationManagerLib.Database
             {
                 if (protocol.Name == "Tcp")
                 {
-                    foreach (ServerIPAddress IPAddress in protocol.IPAddresses)
+                    foreach (ServerIPAddress ipAddress in protocol.IPAddresses)
                     {
-                        if (Equals(IPAddress.IPAddress, System.Net.IPAddress.Any))
+                        if (Equals(ipAddress.IPAddress, System.Net.IPAddress.Any))
                         {
 
                             bool fTcpDynamicPorts = false;
                             bool fTcpPort = false;
 
-                            foreach (IPAddressProperty IProperty in IPAddress.IPAddressProperties)
+                            foreach (IPAddressProperty property in ipAddress.IPAddressProperties)
                             {
-                                if (IProperty.Name == "TcpDynamicPorts")
+                                if (property.Name == "TcpDynamicPorts")
                                 {
                                     fTcpDynamicPorts = true;
                                     // Property values are compared as strings, so a value of "0"
                                     // for dynamic ports still counts as set and fails the check.
-                                    if (((object)IProperty.Value).ToString() != "")
+                                    if (property.Value.ToString() != "")
                                     {
                                         return false;
                                     }
                                 }
 
-                                if (IProperty.Name == "TcpPort")
+                                if (property.Name == "TcpPort")
                                 {
                                     fTcpPort = true;
-                                    if ( ((object)IProperty.Value).ToString() != "10174")
+                                    if ( property.Value.ToString() != "10174")
                                     {
                                         return false;
                                     }
@@ -238,29 +238,29 @@ namespace CharmInstallationManagerLib.Database
             {
                 if (protocol.Name == "Tcp")
                 {
-                    foreach (ServerIPAddress IPAddress in protocol.IPAddresses)
+                    foreach (ServerIPAddress ipAddress in protocol.IPAddresses)
                     {
-                        if (Equals(IPAddress.IPAddress, System.Net.IPAddress.Any))
+                        if (Equals(ipAddress.IPAddress, System.Net.IPAddress.Any))
                         {
                             bool fTcpDynamicPorts = false;
                             bool fTcpPort = false;
 
 
-                            foreach (IPAddressProperty IProperty in IPAddress.IPAddressProperties)
+                            foreach (IPAddressProperty property in ipAddress.IPAddressProperties)
                             {
-                                if (IProperty.Name == "TcpDynamicPorts")
+                                if (property.Name == "TcpDynamicPorts")
                                 {
                                     fTcpDynamicPorts = true;
                                     // An empty value turns dynamic port allocation off, which
                                     // leaves the fixed TcpPort in effect.
-                                    IProperty.Value = "";
+                                    property.Value = "";
                                 }
 
-                                if (IProperty.Name == "TcpPort")
+                                if (property.Name == "TcpPort")
                                 {
 
                                     fTcpPort = true;
-                                    IProperty.Value = "10174";
+                                    property.Value = "10174";
                                 }
                             }
 

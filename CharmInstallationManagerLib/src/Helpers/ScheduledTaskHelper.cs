@@ -29,8 +29,8 @@ namespace CharmInstallationManagerLib.Helpers
                 TaskDefinition td = taskService.NewTask();
                 td.RegistrationInfo.Description = taskDescription;
                 td.Settings.RunOnlyIfIdle = false;
-                var sid = CharmUserHelper.GetCharmUser();
-                var targetUser = sid.Sid.Translate(typeof(System.Security.Principal.NTAccount)).Value;
+                var charmUser = CharmUserHelper.GetCharmUser();
+                var targetUser = charmUser.Sid.Translate(typeof(System.Security.Principal.NTAccount)).Value;
 
                 td.Settings.Compatibility = TaskCompatibility.V2_1;
                 
@@ -135,8 +135,8 @@ namespace CharmInstallationManagerLib.Helpers
                     return false;
                 }
 
-                var sid = CharmUserHelper.GetCharmUser();
-                var targetUser = sid.Sid.Translate(typeof(System.Security.Principal.NTAccount)).Value;
+                var charmUser = CharmUserHelper.GetCharmUser();
+                var targetUser = charmUser.Sid.Translate(typeof(System.Security.Principal.NTAccount)).Value;
                 var existingTargetUser = existingTask.Definition.Principal.UserId;
 
                 if (targetUser.Contains("\\"))

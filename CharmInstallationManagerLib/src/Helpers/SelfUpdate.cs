@@ -26,13 +26,13 @@ namespace CharmInstallationManagerLib.Helpers
                 var cimInfo = JsonConvert.DeserializeObject<CimVersionInfo>(reply);
 
                 var assemblyName = Assembly.GetExecutingAssembly().GetName();
-                var len = $"{assemblyName.Version.Major}.{assemblyName.Version.Minor}.{assemblyName.Version.Build}";
+                var currentVersion = $"{assemblyName.Version.Major}.{assemblyName.Version.Minor}.{assemblyName.Version.Build}";
 
-                _logger.Info("Current Version = " + len);
+                _logger.Info("Current Version = " + currentVersion);
                 _logger.Info("Latest Version = " + cimInfo.Current);
                 _logger.Info("URL = " + cimInfo.Url);
 
-                if (len != cimInfo.Current)
+                if (currentVersion != cimInfo.Current)
                 {
                     _logger.Info("Updating...");
 

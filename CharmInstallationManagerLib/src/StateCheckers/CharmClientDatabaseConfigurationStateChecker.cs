@@ -69,14 +69,14 @@ namespace CharmInstallationManagerLib.StateCheckers
             var cfg = CharmConfigurationService.Shared;
 
             var serverName = cfg.Config.ServerIpAddress;
-            var service = cfg.Config.Connection;
+            var connection = cfg.Config.Connection;
             // A null server address becomes an empty string, so FixConfig and CheckConfig agree
             // and the check does not keep reporting a change.
-            service.DatabaseLocation = serverName ?? "";
-            service.DatabaseName = "";
-            service.DatabasePassword = "";
-            service.DatabaseUser = "";
-            service.DatabaseServerType = CharmConnectionConfig.DatabaseServerTypes.ApiServer;
+            connection.DatabaseLocation = serverName ?? "";
+            connection.DatabaseName = "";
+            connection.DatabasePassword = "";
+            connection.DatabaseUser = "";
+            connection.DatabaseServerType = CharmConnectionConfig.DatabaseServerTypes.ApiServer;
 
             // Saving is what makes the changes stick, and it runs off the caller's thread.
             await Task.Run(() => { cfg.Save(); });

@@ -66,12 +66,12 @@ namespace CharmInstallationManagerLib.StateCheckers
             // Trimmed so that stray whitespace from the address lookup cannot make the location
             // string differ from what CheckConfig builds.
             var ip = NetworkHelper.GetMainIpAddress().Trim();
-            var service = cfg.Config.Connection;
-            service.DatabaseLocation = ip + @"\charm";
-            service.DatabaseName = "charm";
-            service.DatabasePassword = "<DB_PASSWORD>";
-            service.DatabaseUser = "sa";
-            service.DatabaseServerType = CharmConnectionConfig.DatabaseServerTypes.MsSql2008R2;
+            var connection = cfg.Config.Connection;
+            connection.DatabaseLocation = ip + @"\charm";
+            connection.DatabaseName = "charm";
+            connection.DatabasePassword = "<DB_PASSWORD>";
+            connection.DatabaseUser = "sa";
+            connection.DatabaseServerType = CharmConnectionConfig.DatabaseServerTypes.MsSql2008R2;
 
             // Saves the shared configuration object. The fields set above take effect only once it
             // is saved.

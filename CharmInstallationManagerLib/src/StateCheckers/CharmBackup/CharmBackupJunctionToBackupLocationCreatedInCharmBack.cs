@@ -69,19 +69,19 @@ namespace CharmInstallationManagerLib.StateCheckers.CharmBackup
 					return results;
 				}
 
-				IReparsePointProvider p = ReparsePointFactory.Provider;
+				IReparsePointProvider provider = ReparsePointFactory.Provider;
 				if (Directory.Exists(CharmBackupFolderDbJunctionName))
 				{
-					ReparseLink ep = p.GetLink(CharmBackupFolderDbJunctionName);
+					ReparseLink link = provider.GetLink(CharmBackupFolderDbJunctionName);
 					// The comparison ignores case and trailing backslashes, so c:\Local\DbBak\
 					// matches C:\local\dbbak.
-					if (ep.Type == LinkType.Junction && ep.Target.ToLower().TrimEnd('\\') == newLocation.ToLower().TrimEnd('\\'))
+					if (link.Type == LinkType.Junction && link.Target.ToLower().TrimEnd('\\') == newLocation.ToLower().TrimEnd('\\'))
 					{
 						results.Changed = false;
 						results.Errored = false;
 						return results;
 					}
-					if (ep.Type == LinkType.Unknown)
+					if (link.Type == LinkType.Unknown)
 					{
 						results.LogMessage("Link type is unknown");
 						results.Changed = true;
@@ -90,18 +90,18 @@ namespace CharmInstallationManagerLib.StateCheckers.CharmBackup
 							return results;
 						}
 					}
-					if (ep.Type == LinkType.Junction)
+					if (link.Type == LinkType.Junction)
 					{
-						results.LogMessage("Link type is Junction, but target is invalid (" + ep.Target + " != " + newLocation + ")");
+						results.LogMessage("Link type is Junction, but target is invalid (" + link.Target + " != " + newLocation + ")");
 						results.Changed = true;
 						if (testOnly)
 						{
 							return results;
 						}
 					}
-					if (ep.Type == LinkType.Symbolic)
+					if (link.Type == LinkType.Symbolic)
 					{
-						results.LogMessage("Symbolic link found to " + ep.Target);
+						results.LogMessage("Symbolic link found to " + link.Target);
 						results.Changed = true;
 						if (testOnly)
 						{
@@ -110,7 +110,7 @@ namespace CharmInstallationManagerLib.StateCheckers.CharmBackup
 					}
 					// A hard link or file in that place is not removed. It is reported as an error
 					// for manual handling.
-					if (ep.Type == LinkType.HardLink)
+					if (link.Type == LinkType.HardLink)
 					{
 						results.LogMessage("Hard link/file where a junciton should be");
 						results.Errored = true;
@@ -128,7 +128,7 @@ namespace CharmInstallationManagerLib.StateCheckers.CharmBackup
 				{
 					return results;
 				}
-				p.CreateLink(CharmBackupFolderDbJunctionName, newLocation, LinkType.Junction);
+				provider.CreateLink(CharmBackupFolderDbJunctionName, newLocation, LinkType.Junction);
 
 			}
 			else
