@@ -357,7 +357,7 @@ public static class SqlServerUpgradeHelper
     public static bool Sql2014Installed()
     {
         // ProductVersion major 12 identifies SQL Server 2014, for example "12.0.6024.0".
-        if (GetInstalledSqlVersion().ToString().StartsWith("12")) return true;
+        if (GetInstalledSqlVersion().StartsWith("12")) return true;
         return false;
     }
 
@@ -368,7 +368,7 @@ public static class SqlServerUpgradeHelper
     /// </summary>
     public static bool Sp3Installed()
     {
-        var parts = GetInstalledSqlVersion().ToString().Split('.');
+        var parts = GetInstalledSqlVersion().Split('.');
 
         if (parts.Length > 2 && Int32.TryParse(parts[2], out var minor))
         {

@@ -97,7 +97,6 @@ namespace CharmInstallationManagerLib
             var runResults = new StateCheckerRunnerResultsCollection();
 
 
-            var swTotal = System.Diagnostics.Stopwatch.StartNew();
             // If two checkers share a number, only the first in sorted order can be run this way.
             var stateChecker = _sortedStateCheckers.FirstOrDefault(s => s.Number.ToString() == number);
             if (stateChecker != null)

@@ -204,7 +204,7 @@ namespace CharmInstallationManagerLib.Backup
             try
             {
                 _logger.Info("Checking dbbak");
-                var check = new StateCheckers.CharmBackup.CharmBackupJunctionToBackupLocationCreatedInCharmBack().CheckState(false).Result;
+                new StateCheckers.CharmBackup.CharmBackupJunctionToBackupLocationCreatedInCharmBack().CheckState(false).Wait();
                 _logger.Info("Done");
             }catch(Exception ex)
             {
@@ -214,7 +214,7 @@ namespace CharmInstallationManagerLib.Backup
             try
             {
                 _logger.Info("Checking logs");
-                var check = new StateCheckers.CharmBackup.CharmBackupJunctionToLogsLocation().CheckState(false).Result;
+                new StateCheckers.CharmBackup.CharmBackupJunctionToLogsLocation().CheckState(false).Wait();
                 _logger.Info("Done");
             }
             catch (Exception ex)

@@ -34,8 +34,6 @@ namespace CharmInstallationManagerLib.Database
 
             if (File.Exists(folder))
             {
-                SqlConnection conn = new SqlConnection();
-
                 try
                 {
                     var escapedFolder = folder.Replace("'", "''");

@@ -48,9 +48,7 @@ namespace CharmInstallationManagerLib.Helpers
             var cmd = new SqlCommand(sql, conn);
             cmd.CommandTimeout = 300;
 
-            var result = await cmd.ExecuteScalarAsync();
-           
-            return result;
+            return await cmd.ExecuteScalarAsync();
         }
 
         public static async Task<SqlDataReader> ExecuteReaderMaster(string sql)
@@ -59,9 +57,7 @@ namespace CharmInstallationManagerLib.Helpers
 
             var cmd = new SqlCommand(sql,conn);
 
-            var dr = await cmd.ExecuteReaderAsync(CommandBehavior.CloseConnection);
-
-            return dr;
+            return await cmd.ExecuteReaderAsync(CommandBehavior.CloseConnection);
         }
 
         public static async Task<object> ExecuteScalarCharm(string sql)
@@ -70,9 +66,7 @@ namespace CharmInstallationManagerLib.Helpers
 
             var cmd = new SqlCommand(sql, conn);
 
-            var result = await cmd.ExecuteScalarAsync();
-
-            return result;
+            return await cmd.ExecuteScalarAsync();
         }
 
         public static async Task<SqlDataReader> ExecuteReaderCharm(string sql)
@@ -81,9 +75,7 @@ namespace CharmInstallationManagerLib.Helpers
 
             var cmd = new SqlCommand(sql, conn);
 
-            var dr = await cmd.ExecuteReaderAsync(CommandBehavior.CloseConnection);
-
-            return dr;
+            return await cmd.ExecuteReaderAsync(CommandBehavior.CloseConnection);
         }
 
         private static async Task<object> ExecuteScalarCharmParameterized(string sql, params SqlParameter[] parameters)
@@ -93,9 +85,7 @@ namespace CharmInstallationManagerLib.Helpers
             var cmd = new SqlCommand(sql, conn);
             cmd.Parameters.AddRange(parameters);
 
-            var result = await cmd.ExecuteScalarAsync();
-
-            return result;
+            return await cmd.ExecuteScalarAsync();
         }
 
         private static async Task<SqlDataReader> ExecuteReaderCharmParameterized(string sql, params SqlParameter[] parameters)
@@ -105,9 +95,7 @@ namespace CharmInstallationManagerLib.Helpers
             var cmd = new SqlCommand(sql, conn);
             cmd.Parameters.AddRange(parameters);
 
-            var dr = await cmd.ExecuteReaderAsync(CommandBehavior.CloseConnection);
-
-            return dr;
+            return await cmd.ExecuteReaderAsync(CommandBehavior.CloseConnection);
         }
 
         public static async Task<string> GetSetting(string key)
@@ -135,13 +123,13 @@ namespace CharmInstallationManagerLib.Helpers
             if (settingId != 0)
             {   
                 _logger.Debug($"Changing setting {key} from {settingValue} to {value}");
-                var result = await ExecuteScalarCharmParameterized("UPDATE SystemSetting SET value = @value WHERE id = @id", new SqlParameter("@value", value ?? ""), new SqlParameter("@id", settingId));
+                await ExecuteScalarCharmParameterized("UPDATE SystemSetting SET value = @value WHERE id = @id", new SqlParameter("@value", value ?? ""), new SqlParameter("@id", settingId));
                 _logger.Debug($"Changed To {await GetSetting(key)}");
             }
             else
             {
                 _logger.Debug($"Creating setting {key} with {value}");
-                var result = await ExecuteScalarCharmParameterized("INSERT INTO SystemSetting(setting,value) VALUES(@key,@value)", new SqlParameter("@key", key ?? ""), new SqlParameter("@value", value ?? ""));                
+                await ExecuteScalarCharmParameterized("INSERT INTO SystemSetting(setting,value) VALUES(@key,@value)", new SqlParameter("@key", key ?? ""), new SqlParameter("@value", value ?? ""));                
             }
         }
 

@@ -6,8 +6,6 @@ namespace CharmInstallationManagerLib.Helpers
 
     public class CharmEventDto
     {
-        private CharmAnalyticsService _svc;
-
         public Guid EventGid { get; set; } = Guid.NewGuid();
 
         public int EventType { get; set; }

@@ -52,7 +52,6 @@ namespace CharmInstallationManagerLib.Helpers
         {
             var dirAC = Directory.GetAccessControl(folder);
 
-            var ac = dirAC.GetAccessRules(true, false, typeof(SecurityIdentifier));
             dirAC.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
                 FileSystemRights.Read,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,

@@ -57,9 +57,8 @@ namespace CharmInstallationManagerLib.Helpers
                 td.Settings.ExecutionTimeLimit = TimeSpan.FromHours(executionTimeLimitHours);
                 td.Triggers.Add(trigger);
 
-                string path = @TaskCommand;
-                td.Actions.Add(new ExecAction(path, TaskArgs, null));
-                taskService.RootFolder.RegisterTaskDefinition(TaskName, td, TaskCreation.CreateOrUpdate, "CharmServices", CharmUserHelper.CharmUserPassword, TaskLogonType.Password);            
+                td.Actions.Add(new ExecAction(TaskCommand, TaskArgs, null));
+                taskService.RootFolder.RegisterTaskDefinition(TaskName, td, TaskCreation.CreateOrUpdate, CharmUserHelper.CharmUserName, CharmUserHelper.CharmUserPassword, TaskLogonType.Password);            
             }
         }
 

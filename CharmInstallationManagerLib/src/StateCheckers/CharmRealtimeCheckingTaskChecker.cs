@@ -51,7 +51,7 @@ namespace CharmInstallationManagerLib.StateCheckers
                     {
                         // CreateTask always returns true, so results.Changed stays true even if
                         // creation quietly did nothing useful.
-                        var changed = CreateTask();
+                        CreateTask();
                     }
                 }
                 else

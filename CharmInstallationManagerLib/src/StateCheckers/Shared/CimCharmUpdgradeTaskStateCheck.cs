@@ -175,7 +175,7 @@ namespace CharmInstallationManagerLib.StateCheckers.Shared
 				// Runs daily at 03:00 on a server or 04:00 otherwise, plus a random delay of up to
 				// 10 minutes. StartBoundary is today's date, so a time already passed today first
 				// fires tomorrow.
-				DailyTrigger nightly = new DailyTrigger((short)1)
+				DailyTrigger nightly = new DailyTrigger(1)
 				{
 					Enabled = true,
 					StartBoundary = DateTime.Today + TimeSpan.FromHours(hour),

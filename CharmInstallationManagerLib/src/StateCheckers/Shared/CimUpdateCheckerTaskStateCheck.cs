@@ -143,11 +143,11 @@ namespace CharmInstallationManagerLib.StateCheckers.Shared
 
 				// Starts at 02:00 with up to one hour of random delay, so the run falls between
 				// 02:00 and 03:00.
-				DailyTrigger nightly = new DailyTrigger((short)1)
+				DailyTrigger nightly = new DailyTrigger(1)
 				{
 					Enabled = true,
 					StartBoundary = DateTime.Today + TimeSpan.FromHours(2), // 2 am
-					DaysInterval = (short)1,
+					DaysInterval = 1,
 					RandomDelay = TimeSpan.FromHours(1)
 				};
 
